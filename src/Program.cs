@@ -45,11 +45,12 @@ class Program
     }
 
     /// <summary>
-    /// Replaces the static joystick with no Unacquire or Dispose of the previous one. It stays null
-    /// when no name matches.
+    /// Disposes the previous joystick and replaces the static one. It stays null when no name
+    /// matches.
     /// </summary>
     public static bool AcquireJoystick(string name)
     {
+        joystick?.Dispose();
         joystick = getJoyStickByNameInternal(name);
         if (joystick == null)
         {
@@ -100,7 +101,7 @@ class Program
 
     internal static IList<DeviceInstance> getDevices()
     {
-        return new DirectInput().GetDevices(DeviceClass.GameControl, DeviceEnumerationFlags.AttachedOnly);
+        return directInput.GetDevices(DeviceClass.GameControl, DeviceEnumerationFlags.AttachedOnly);
     }
 
     internal static Joystick getJoyStickByNameInternal(string name)
@@ -116,8 +117,7 @@ class Program
                 // wins.
                 if (RemoveUnprintableCharacters(current.ProductName) == name)
                 {
-                    // Each match creates its own DirectInput instead of reusing the static one.
-                    return new Joystick(new DirectInput(), current.InstanceGuid);
+                    return new Joystick(directInput, current.InstanceGuid);
                 }
             }
         }
@@ -163,54 +163,72 @@ class Program
         {
             var client = await _listener.AcceptTcpClientAsync();
             // One client is served at a time; the next accept waits until this client closes the
-            // stream and ReadLineAsync returns null.
+            // stream and ReadLineAsync returns null, or resets the connection.
             using (client)
             using (var stream = client.GetStream())
             using (var reader = new StreamReader(stream))
-            using (var writer = new StreamWriter(stream))
+            // Synchronized, as the send loop writes to it beside the read loop.
+            using (var writer = TextWriter.Synchronized(new StreamWriter(stream)))
             {
                 string request;
-                while ((request = await reader.ReadLineAsync()) != null)
+                Task sending = null;
+                try
                 {
-                    request = RemoveUnprintableCharacters(request);
-                    Console.WriteLine("receive " + request);
-                    // Contains rather than equality, so one line naming several commands runs each
-                    // matching block in the order written.
-                    if (request.Contains("getDevices"))
+                    while ((request = await reader.ReadLineAsync()) != null)
                     {
-                        List<string> deviceName = getDeviceName();
-                        await writer.WriteLineAsync("getDevices|" + String.Join(',', deviceName));
-                        await writer.FlushAsync(); // 刷新写入器，确保发送消息被立即发送
-                    }
-                    if (request.Contains("connectDevices"))
-                    {
-                        // Only the "connectDevices|" prefix is removed, so the rest must equal a
-                        // product name after control characters are stripped, as
-                        // getJoyStickByNameInternal compares.
-                        String name = request.Replace("connectDevices|", "");
-                        Console.WriteLine("name "+ name);
-                        if(!AcquireJoystick(name)){
-                            Console.WriteLine("Error|" + name + "不存在该设备");
-                            await writer.WriteLineAsync("Error|" + name + "不存在该设备");
+                        request = RemoveUnprintableCharacters(request);
+                        Console.WriteLine("receive " + request);
+                        // Contains rather than equality, so one line naming several commands runs each
+                        // matching block in the order written.
+                        if (request.Contains("getDevices"))
+                        {
+                            List<string> deviceName = getDeviceName();
+                            await writer.WriteLineAsync("getDevices|" + String.Join(',', deviceName));
                             await writer.FlushAsync(); // 刷新写入器，确保发送消息被立即发送
                         }
-                        
-                        // Set even when AcquireJoystick returned false; joystick may then be null
-                        // or still hold an earlier device, and the send loop polls it anyway.
-                        keepRunning = true;
-                        // Not awaited, so the read loop keeps serving requests while state is
-                        // sent; this lets a later CloseDevices clear keepRunning and end the send
-                        // loop. Any exception the loop throws stays inside the unobserved task.
-                        SendJoyStickState(writer);
-                    }
-                    if (request.Contains("CloseDevices"))
-                    {
-                        keepRunning = false;
-                        UnAcquireJoyStick();
-                        await writer.WriteLineAsync("success!");
-                        await writer.FlushAsync(); // 刷新写入器，确保发送消息被立即发送
+                        if (request.Contains("connectDevices"))
+                        {
+                            // Only the "connectDevices|" prefix is removed, so the rest must equal a
+                            // product name after control characters are stripped, as
+                            // getJoyStickByNameInternal compares.
+                            String name = request.Replace("connectDevices|", "");
+                            Console.WriteLine("name "+ name);
+                            if(!AcquireJoystick(name)){
+                                Console.WriteLine("Error|" + name + "不存在该设备");
+                                await writer.WriteLineAsync("Error|" + name + "不存在该设备");
+                                await writer.FlushAsync(); // 刷新写入器，确保发送消息被立即发送
+                            }
+                            else
+                            {
+                                keepRunning = true;
+                                // Not awaited, so the read loop keeps serving requests while state is
+                                // sent; this lets a later CloseDevices clear keepRunning and end the
+                                // send loop. Any exception the loop throws stays inside the unobserved
+                                // task. A loop that still runs polls the new joystick, so no second
+                                // one starts.
+                                if (sending == null || sending.IsCompleted)
+                                {
+                                    sending = SendJoyStickState(writer);
+                                }
+                            }
+                        }
+                        if (request.Contains("CloseDevices"))
+                        {
+                            keepRunning = false;
+                            UnAcquireJoyStick();
+                            await writer.WriteLineAsync("success!");
+                            await writer.FlushAsync(); // 刷新写入器，确保发送消息被立即发送
+                        }
                     }
                 }
+                catch (IOException)
+                {
+                    // The client reset the connection.
+                }
+                // The client is gone, with or without CloseDevices: the send loop stops and the
+                // device is released.
+                keepRunning = false;
+                UnAcquireJoyStick();
             }
         }
     }
@@ -218,7 +236,7 @@ class Program
     /// Sends one line about every 200 ms: the delay, then a fresh Poll and state read. keepRunning
     /// is checked only at the top, so one more line may follow CloseDevices.
     /// </summary>
-    private static async Task SendJoyStickState(StreamWriter writer)
+    private static async Task SendJoyStickState(TextWriter writer)
     {
         // 连续发送游戏手柄状态
         while (keepRunning)
