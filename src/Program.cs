@@ -131,8 +131,7 @@ class Program
     public static string RemoveUnprintableCharacters(string input)
     {
         StringBuilder sb = new StringBuilder();
-        string text = input;
-        foreach (char c in text)
+        foreach (char c in input)
         {
             if (!char.IsControl(c))
             {
