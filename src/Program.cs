@@ -106,19 +106,14 @@ class Program
 
     internal static Joystick getJoyStickByNameInternal(string name)
     {
-        IList<DeviceInstance> devices = getDevices();
-        using (IEnumerator<DeviceInstance> enumerator = devices.GetEnumerator())
+        foreach (DeviceInstance current in getDevices())
         {
-            while (enumerator.MoveNext())
+            // The request line was already stripped of control characters, so the product name
+            // is stripped too before the exact, case-sensitive comparison. The first match
+            // wins.
+            if (RemoveUnprintableCharacters(current.ProductName) == name)
             {
-                DeviceInstance current = enumerator.Current;
-                // The request line was already stripped of control characters, so the product name
-                // is stripped too before the exact, case-sensitive comparison. The first match
-                // wins.
-                if (RemoveUnprintableCharacters(current.ProductName) == name)
-                {
-                    return new Joystick(directInput, current.InstanceGuid);
-                }
+                return new Joystick(directInput, current.InstanceGuid);
             }
         }
         return null;
