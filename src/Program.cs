@@ -252,13 +252,13 @@ class Program
             $"|vx:{joystickState.VelocityX}" +
             $"|vy:{joystickState.VelocityY}" +
             $"|vz:{joystickState.VelocityZ}";
-            int num = 0;
+            int index = 0;
             // Slot names come from position: a state with two sliders adds
             // "|slider0:..|slider1:..".
             foreach (int slider in joystickState.Sliders)
             {
-                message += $"|slider{num}:{joystickState.Sliders[num]}";
-                num++;
+                message += $"|slider{index}:{slider}";
+                index++;
             }
             await writer.WriteLineAsync(message);
             await writer.FlushAsync(); // 刷新写入器，确保发送消息被立即发送
